@@ -23,7 +23,7 @@ namespace SolraTro
             {
                 return "<nots_annot></nots_annot>";
             }       
-            FileInfo fi = new FileInfo(AnFilePath);
+            FileInfo fi = new FileInfo(AnFilePath + ".enc");
             if (fi.Exists)
             {
                 SampleCrypto sc2 = new SampleCrypto();
@@ -46,7 +46,7 @@ namespace SolraTro
                 if (Annotations == "")
                 {
                     //if the string is empty delete the file, if it exists;
-                    FileInfo fi = new FileInfo(FilePath);
+                    FileInfo fi = new FileInfo(FilePath + ".enc");
                     if (fi.Exists)
                     {
                         fi.Delete();
@@ -54,7 +54,7 @@ namespace SolraTro
                     return true;
                 }
                 SampleCrypto sc3 = new SampleCrypto();
-                FileStream fs = new FileStream(FilePath,  FileMode.Create , FileAccess.Write);
+                FileStream fs = new FileStream(FilePath + ".enc",  FileMode.Create , FileAccess.Write);
 
                 Encoding encoding = Encoding.GetEncoding("windows-1252");
                 StreamWriter sw = new StreamWriter(fs, encoding);
@@ -143,11 +143,11 @@ namespace SolraTro
                     FileStream fsOut;
                     if (i == 0)
                     {
-                        fsOut = File.Create(TIFFFileName);
+                        fsOut = File.Create(TIFFFileName + ".enc");
                     }
                     else
                     {
-                        fsOut = File.Create(TIFFFileName.Substring(0, TIFFFileName.LastIndexOf(".")) + "_" + i + ".tif");
+                        fsOut = File.Create(TIFFFileName.Substring(0, TIFFFileName.LastIndexOf(".")) + "_" + i + ".tif.enc");
                     }
                     // Write out encrypted content
                     BinaryWriter bw = new BinaryWriter(fsOut);

@@ -28,6 +28,7 @@ namespace Welsavex.TIFFServer
                 FileStream strm = null;
                 try
                 {
+                    strm = new FileStream(strPath, FileMode.Open, FileAccess.Read, FileShare.Read, RD_BUFFER_SIZE, true);
                 }
                 catch (FileNotFoundException)
                 {
@@ -40,6 +41,10 @@ namespace Welsavex.TIFFServer
                 StateObject rd = new StateObject();
                 rd.fs = strm;
                 rd.bs = new Byte[RD_BUFFER_SIZE];
+                rd.done = new System.Threading.ManualResetEvent(false);
+                strm.BeginRead(rd.bs, 0, RD_BUFFER_SIZE, new AsyncCallback(ReadCallback), rd);
+                // The request ends once ReadCallback has written the last chunk.
+                rd.done.WaitOne();
             }
         }
 
@@ -47,7 +52,8 @@ namespace Welsavex.TIFFServer
         {
             get
             {
-                return true;
+                // Response and Request are per-request fields, kept until the last chunk is written.
+                return false;
             }
         }
 
@@ -62,6 +68,7 @@ namespace Welsavex.TIFFServer
             if (nRead == 0)
             {
                 strm.Close();
+                rd.done.Set();
                 return;
             }
 
@@ -82,6 +89,7 @@ namespace Welsavex.TIFFServer
 
             public byte[] bs;
             public FileStream fs;
+            public System.Threading.ManualResetEvent done;
         }
 
 

@@ -56,7 +56,7 @@ public class ImagePage : System.Web.UI.Page
             }
             else if (isAltRenderDoc())
             {
-                TIFFServerRender.renderImage();
+                TIFFServerRender.renderImage("", "", "", t.ValidateLicense());
                 Response.End();
             }
             else if (Request["DE"] != null)
@@ -404,7 +404,7 @@ public class ImagePage : System.Web.UI.Page
 
         // take the underlying document name and return a series of bytes
         System.IO.MemoryStream b = SolraTro.SolraTro.GetStream(@file);
-        Response.BinaryWrite(b.GetBuffer());
+        Response.BinaryWrite(b.ToArray());
     }
     
     private bool isNonTIFFImage(String file)

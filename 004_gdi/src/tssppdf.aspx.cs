@@ -14,7 +14,7 @@ using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 using System.IO;
 using SolraTro;
-using TIFFServerRender;
+using QualaRix;
 using System.Runtime.InteropServices;
 using WelsavexTIFFServerAudit;
 using System.Net;
@@ -750,7 +750,7 @@ public class TiffServerPdfPage : System.Web.UI.Page
         if (ts_gen_pagesize == "LETTER")
         {
             pdfDoc.Close();
-            pdfDoc = new Document(iTextSharp.text.PageSize.LETTER);
+            pdfDoc = new Document(iTextSharp.text.PageSize.Letter);
         }
         PdfWriter writer = PdfWriter.GetInstance(pdfDoc, OutputStream);
         Font tnr = new Font(iTextSharp.text.Font.COURIER, ts_gen_fontsize);

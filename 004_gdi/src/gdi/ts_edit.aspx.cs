@@ -16,6 +16,25 @@ namespace gdi
 
 		private WelsavexTIFFServer.WelsavexTIFFServer t;			
 
+		protected void Page_Load(object sender, System.EventArgs e)
+		{
+			if (Request["ZSX"] != null)
+			{
+				doZone();
+			}
+			else if (Request["PS"] != null && Request["RS"] != null)
+			{
+				// PS: the new documents' pages, a comma list each, separated by '|'; RS: a rotation code a page
+				string[] MDPages = Request["PS"].Split('|');
+				docCount = MDPages.Length - 1;
+				if (((string)Session["lock_editdoc"] == "true") && ((string)Session["ts_net_backend"] == "CUSTOM"))
+				{
+					SolraTro.SolraTro.Lock(Request["FN"]);
+				}
+				doSave(Request["FN"], Request["PS"].Replace('|', ',').Split(','), Request["RS"].Split(','), MDPages);
+			}
+		}
+
 		private void doZone()
 		{
 			string FileName=Request["FN"];

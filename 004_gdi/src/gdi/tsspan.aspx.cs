@@ -16,7 +16,7 @@ using WelsavexRedact;
 using iTextSharp.text;
 
 using System.Web.Hosting;
-using TIFFServerRender;
+using QualaRix;
 using System.Xml.Serialization;
 using System.Data.OleDb;
 using iTextSharp.text.pdf;

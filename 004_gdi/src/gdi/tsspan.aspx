@@ -1,0 +1,1 @@
+<%@ Page Language="C#" Inherits="gdi.tsspan" ValidateRequest="false" %>
