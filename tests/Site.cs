@@ -45,7 +45,12 @@ public class Site : IDisposable
                 if (Client.GetAsync("tiffserver/setcookie.aspx").Result.StatusCode == HttpStatusCode.OK)
                     break;
             }
-            catch (AggregateException) when (DateTime.Now < until) { }
+            catch (AggregateException) { }
+            if (DateTime.Now > until)
+            {
+                Run("kill", server.Id.ToString());
+                throw new TimeoutException($"the site did not start: see {Dir}.log");
+            }
             Thread.Sleep(500);
         }
     }
