@@ -30,6 +30,8 @@ public class AnnotationTests
 
         File.WriteAllText(Path.Combine(site.Dir, "load.xml"), Annotation);
         Assert.Equal("/load.xml", site.Get("gdi/tsspan.aspx?an_url=/load.xml").Headers.Location.OriginalString);
+        // by path, only from the document folder
+        Assert.True(site.Refused($"gdi/tsspan.aspx?an_path={site.Dir}/load.xml"));
         Assert.Contains("<ts_annot>\n</ts_annot>", site.Text("gdi/tsspan.aspx?an_url=/none.xml"));
         Assert.Contains("\tGETANNOTATIONS\t", site.Audit());
     }
@@ -46,16 +48,23 @@ public class AnnotationTests
 
         answer = site.Post("gdi/tsspan.aspx", ("an_save", "1"), ("anfile", "/nowhere/x.xml"), ("annots", "<a/>"));
         Assert.Contains("tsMessage(1014,\"/nowhere/x.xml\",", answer);
+        answer = site.Post("gdi/tsspan.aspx", ("an_save", "1"), ("anfile", $"{site.Files}/nowhere/say \"hi\".xml"), ("annots", "<a/>"));
+        Assert.Contains($"tsMessage(1014,\"{site.Files}/nowhere/say \\\"hi\\\".xml\",", answer);
+        // outside the document folder
+        answer = site.Post("gdi/tsspan.aspx", ("an_save", "1"), ("anfile", $"{site.Dir}/saved.xml"), ("annots", "<a/>"));
+        Assert.Contains($"tsMessage(1014,\"{site.Dir}/saved.xml\",", answer);
+        Assert.False(File.Exists($"{site.Dir}/saved.xml"));
     }
 
     [Fact]
     public void RedactionBurnsABoxAndArchivesTheOriginal()
     {
-        string tiff = Path.Combine(site.Files, "red.tif"), archive = Directory.CreateDirectory(Path.Combine(site.Files, "archive")).FullName;
+        string tiff = Path.Combine(site.Files, "R&D.tif"), archive = Directory.CreateDirectory(Path.Combine(site.Files, "archive")).FullName;
         File.Copy(Site.Data("g4.tif"), tiff, true);
         string answer = site.Post("gdi/tsspan.aspx", ("an_save", "REDACT"), ("red_tiff", tiff),
             ("red_ann", site.Make("red.xml", Annotation)), ("red_arch", archive));
         Assert.Contains("tsMessage(1021,", answer);
+        Assert.Contains($"RED_TIFF={site.Files}/R&amp;D.tif<BR>", answer);
         Assert.Equal(File.ReadAllBytes(Site.Data("g4.tif")), File.ReadAllBytes(Directory.GetFiles(archive).Single()));
 
         // the box: x from 20 to 100, y from 30 to 120 of the 200 x 300 page; g4.tif is white there but
@@ -68,5 +77,15 @@ public class AnnotationTests
         answer = site.Post("gdi/tsspan.aspx", ("an_save", "REDACT"), ("red_tiff", "/nowhere/x.tif"),
             ("red_ann", site.Make("red.xml", Annotation)), ("red_arch", archive));
         Assert.Contains("alert(\"An error occurred during redaction.", answer);
+
+        // a document, or an archive folder, outside the document folder
+        string outside = Path.Combine(site.Dir, "red.tif");
+        File.Copy(Site.Data("g4.tif"), outside, true);
+        answer = site.Post("gdi/tsspan.aspx", ("an_save", "REDACT"), ("red_tiff", outside), ("red_ann", site.Make("red.xml", Annotation)), ("red_arch", archive));
+        Assert.Contains("alert(\"An error occurred during redaction.", answer);
+        Assert.Equal(File.ReadAllBytes(Site.Data("g4.tif")), File.ReadAllBytes(outside));
+        answer = site.Post("gdi/tsspan.aspx", ("an_save", "REDACT"), ("red_tiff", tiff), ("red_ann", site.Make("red.xml", Annotation)), ("red_arch", site.Dir));
+        Assert.Contains("alert(\"An error occurred during redaction.", answer);
+        Assert.Single(Directory.GetFiles(archive));
     }
 }

@@ -27,13 +27,17 @@ public class CustomStoreTests
         var response = site.Get($"ImagePage.aspx?DE=1&FN={Store("doc.pdf", pdf)}");
         Assert.Equal("application/pdf", response.Content.Headers.ContentType.MediaType);
         Assert.Equal(pdf, response.Content.ReadAsByteArrayAsync().Result);
+
+        // a stored document outside the document folder
+        File.Move(Store("outside.pdf", pdf) + ".enc", Path.Combine(site.Dir, "outside.pdf.enc"));
+        Assert.True(site.Refused($"ImagePage.aspx?DE=1&FN={site.Dir}/outside.pdf"));
     }
 
     [Fact]
     public void AnnotationsAreSavedEncryptedAndLoadedBack()
     {
         string path = Path.Combine(site.Files, "doc_ann.xml");
-        const string annotation = "<ts_annot><annot_page page='1'>'quoted' &amp; \"double\"</annot_page></ts_annot>";
+        const string annotation = "<ts_annot><annot_page page='1'>'quoted' &amp; \"double\" caf\u00e9</annot_page></ts_annot>";
         Assert.Contains("tsMessage(2001,", site.Post("gdi/tsspan.aspx", ("an_save", "1"), ("anfile", path), ("annots", annotation)));
         Assert.False(File.Exists(path));
         Assert.NotEqual(annotation, File.ReadAllText(path + ".enc"));

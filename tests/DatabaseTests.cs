@@ -45,8 +45,11 @@ public class DatabaseTests
     public void PdfOfARow()
     {
         string id = Insert("pdf row");
-        var response = site.Get($"tssppdf.aspx?FN={id}");
-        response = site.Get(response.Headers.Location.ToString());
-        Assert.Contains("Pages:           3", Site.PdfInfo(response.Content.ReadAsByteArrayAsync().Result));
+        for (int i = 0; i < 2; i++)
+        {
+            var response = site.Get($"tssppdf.aspx?FN={id}");
+            response = site.Get(response.Headers.Location.ToString());
+            Assert.Contains("Pages:           3", Site.PdfInfo(response.Content.ReadAsByteArrayAsync().Result));
+        }
     }
 }

@@ -13,6 +13,9 @@ public class HandlerTests
     {
         Assert.Contains("a=b; path=/", site.Get("tiffserver/setcookie.aspx?name=a&value=b").Headers.GetValues("Set-Cookie"));
         Assert.Contains("c=d; path=/", site.Get("tiffserver/setcookie.aspx?name=c&value=d").Headers.GetValues("Set-Cookie"));
+        // the session's cookie is not the page's to set
+        var session = site.Get("tiffserver/setcookie.aspx?name=ASP.NET_SessionId&value=x");
+        Assert.DoesNotContain(session.Headers.TryGetValues("Set-Cookie", out var set) ? set : new string[0], c => c.StartsWith("ASP.NET_SessionId=x"));
     }
 
     [Fact]

@@ -5,9 +5,13 @@ using Xunit;
 public class ImagePageTests
 {
     readonly Site site;
-    static readonly string Doc3 = Uri.EscapeDataString(Site.Data("doc3.tif"));
+    readonly string Doc3;
 
-    public ImagePageTests(NetSite site) => this.site = site;
+    public ImagePageTests(NetSite site)
+    {
+        this.site = site;
+        Doc3 = Uri.EscapeDataString(site.Doc("doc3.tif"));
+    }
 
     [Fact]
     public void PageImageIsSizedTurnedInvertedAndStamped()
@@ -26,8 +30,10 @@ public class ImagePageTests
         Assert.True(stamped.Has(0, 0, 150, 40, (255, 0, 0)));
         Assert.False(page.Has(0, 0, 150, 40, (255, 0, 0)));
 
-        var response = site.Get("ImagePage.aspx?FN=/nowhere/x.tif");
-        Assert.StartsWith("1003(281):/nowhere/x.tif does not exist.", response.Content.ReadAsStringAsync().Result);
+        var response = site.Get($"ImagePage.aspx?FN={site.Files}/nowhere/x.tif");
+        Assert.StartsWith($"1003(281):{site.Files}/nowhere/x.tif does not exist.", response.Content.ReadAsStringAsync().Result);
+        // a file outside the document folder
+        Assert.True(site.Refused("ImagePage.aspx?FN=" + Site.Data("doc3.tif")));
     }
 
     [Fact]
@@ -35,7 +41,8 @@ public class ImagePageTests
     {
         Assert.Equal("afPageCount=3;isJPEGTIFF=0;", site.Text($"ImagePage.aspx?FN={Doc3}&PC=Y"));
         Assert.Equal("afPageCount=3;isJPEGTIFF=0;isPNG=1;", site.Text($"ImagePage.aspx?FN={Folder()}&PC=Y"));
-        Assert.Equal("afPageCount=0;isJPEGTIFF=0;", site.Text("ImagePage.aspx?FN=/nowhere&PC=Y"));
+        Assert.Equal("afPageCount=0;isJPEGTIFF=0;", site.Text($"ImagePage.aspx?FN={site.Files}/nowhere&PC=Y"));
+        Assert.Equal("afPageCount=0;isJPEGTIFF=0;", site.Text($"ImagePage.aspx?FN={Directory.CreateDirectory(Path.Combine(site.Files, "empty")).FullName}&PC=Y"));
     }
 
     [Fact]
@@ -82,14 +89,17 @@ public class ImagePageTests
 
         string broken = site.Make("broken.xml", "<ts_virtual_documents><ts_vdoc_type>file");
         Assert.StartsWith("1001/108:", site.Text($"ImagePage.aspx?VD=1&FN={broken}"));
+        // the same document outside the document folder
+        File.Copy(file, Path.Combine(site.Dir, "file.xml"), true);
+        Assert.StartsWith("1001/108:", site.Text($"ImagePage.aspx?VD=1&FN={site.Dir}/file.xml&PN=3"));
     }
 
     [Fact]
     public void CompressionDecidesTheRenderer()
     {
-        string deflate = Site.Data("deflate.tif");
+        string deflate = site.Doc("deflate.tif");
         Assert.Equal($"1004/469: Unsupported Compression Type(8) - {deflate}", site.Text($"ImagePage.aspx?FN={deflate}"));
-        var g4 = site.Render(Site.Data("g4.tif"));
+        var g4 = site.Render(site.Doc("g4.tif"));
         Assert.True(g4.Has(100, 70, 101, 71, (0, 0, 0)));
         Assert.True(g4.Has(5, 5, 6, 6, (255, 255, 255)));
     }
@@ -109,9 +119,12 @@ public class ImagePageTests
     [Fact]
     public void PdfPagesThroughPdf2Image()
     {
-        string pdf = Site.Data("doc2.pdf");
-        Assert.Equal("afPageCount=2;isJPEGTIFF=0;", site.Text($"ImagePage.aspx?AR=1&PC=Y&FN={pdf}"));
-        Assert.Equal("oakBegin Failed:-2", site.Text("ImagePage.aspx?AR=1&PC=Y&FN=/nowhere/x.pdf"));
+        string pdf = site.Doc("doc2.pdf");
+        // each count closes the document it opened: the library holds five at a time
+        for (int i = 0; i < 6; i++)
+            Assert.Equal("afPageCount=2;isJPEGTIFF=0;", site.Text($"ImagePage.aspx?AR=1&PC=Y&FN={pdf}"));
+        Assert.Equal("oakBegin Failed:-2", site.Text($"ImagePage.aspx?AR=1&PC=Y&FN={site.Files}/nowhere/x.pdf"));
+        Assert.True(site.Refused("ImagePage.aspx?AR=1&PC=Y&FN=" + Site.Data("doc2.pdf")));
 
         // page 2 is 240 x 300 (120 x 150 at 150 DPI): a GIF with the evaluation watermark in black over the blue band
         string gif = Path.Combine(site.Files, "page.gif");
@@ -124,6 +137,11 @@ public class ImagePageTests
         File.WriteAllBytes(gif, site.Bytes($"ImagePage.aspx?AR=1&FN={pdf}&PN=2&WI=400&RO=90"));
         var turned = site.Render(gif);
         Assert.Equal((499, 400), (turned.Width, turned.Height));
+
+        // without WI and HI, the page at its own size (150 DPI)
+        File.WriteAllBytes(gif, site.Bytes($"ImagePage.aspx?AR=1&FN={pdf}&PN=2"));
+        var own = site.Render(gif);
+        Assert.Equal((120, 150), (own.Width, own.Height));
     }
 
     string Folder()

@@ -38,15 +38,16 @@ public class PdfTests
     [Fact]
     public void PdfIsSentAsItIs()
     {
-        var response = site.Get("tssppdf.aspx?FN=" + Site.Data("doc2.pdf"));
+        var response = site.Get("tssppdf.aspx?FN=" + site.Doc("doc2.pdf"));
         Assert.Equal("application/pdf", response.Content.Headers.ContentType.MediaType);
         Assert.Equal(File.ReadAllBytes(Site.Data("doc2.pdf")), response.Content.ReadAsByteArrayAsync().Result);
+        Assert.True(site.Refused("tssppdf.aspx?FN=" + Site.Data("doc2.pdf")));
     }
 
     [Fact]
     public void TiffGoesThroughTiffpilot()
     {
-        string doc3 = Site.Data("doc3.tif");
+        string doc3 = site.Doc("doc3.tif");
         Assert.Contains("Pages:           3", Site.PdfInfo(Pdf("FN=" + doc3)));
         string page2 = Site.PdfInfo(Pdf($"FN={doc3}&PN=2"), "-f", "1", "-l", "1");
         Assert.Contains("Pages:           1", page2);
@@ -55,6 +56,7 @@ public class PdfTests
         var saved = site.Get($"tssppdf.aspx?FN={doc3}&SPDF=1");
         Assert.Equal(("attachment", "save.pdf"), (saved.Content.Headers.ContentDisposition.DispositionType, saved.Content.Headers.ContentDisposition.FileName));
         Assert.Contains("Pages:           3", Site.PdfInfo(saved.Content.ReadAsByteArrayAsync().Result));
+        Assert.True(site.Refused($"tssppdf.aspx?FN={Site.Data("doc3.tif")}&SPDF=1&AR=1"));
 
         Assert.Equal(302, (int)site.Get($"tssppdf.aspx?FN={doc3}&PS=1").StatusCode);
         string audit = site.Audit();
@@ -74,7 +76,7 @@ public class PdfTests
     [Fact]
     public void JpegPdfThroughNti()
     {
-        string info = Site.PdfInfo(Pdf("NTI=Y&FN=" + Site.Data("photo.jpg")));
+        string info = Site.PdfInfo(Pdf("NTI=Y&FN=" + site.Doc("photo.jpg")));
         Assert.Contains("Pages:           1", info);
         Assert.Contains("150 x 225 pts", info);
     }

@@ -13,6 +13,7 @@ public class Site : IDisposable
 {
     public static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
     public readonly string Dir;
+    /// <summary>The site's document folder (ts_doc_root).</summary>
     public readonly string Files;
     public readonly HttpClient Client;
     readonly Process server;
@@ -21,8 +22,8 @@ public class Site : IDisposable
     {
         string top = Directory.CreateTempSubdirectory("tiffserver").FullName;
         Dir = Path.Combine(top, "site");
-        Files = Directory.CreateDirectory(Path.Combine(top, "files")).FullName;
         Copy(Path.Combine(Root, "004_gdi", "src"), Dir);
+        Files = Directory.CreateDirectory(Path.Combine(Dir, "docs")).FullName;
         string webConfig = Path.Combine(Dir, "web.config");
         string text = File.ReadAllText(webConfig);
         foreach (var (from, to) in config)
@@ -86,6 +87,14 @@ public class Site : IDisposable
     /// <summary>The path of a committed test file.</summary>
     public static string Data(string name) => Path.Combine(Root, "tests", "data", name);
 
+    /// <summary>A copy of a committed test file under Files.</summary>
+    public string Doc(string name)
+    {
+        string path = Path.Combine(Files, name);
+        File.Copy(Data(name), path, true);
+        return path;
+    }
+
     /// <summary>A file of the test's own under Files.</summary>
     public string Make(string name, string text)
     {
@@ -99,6 +108,13 @@ public class Site : IDisposable
     public string Text(string url) => Get(url).Content.ReadAsStringAsync().Result;
 
     public byte[] Bytes(string url) => Get(url).Content.ReadAsByteArrayAsync().Result;
+
+    /// <summary>Whether the site refused the request for naming a path outside its document folder.</summary>
+    public bool Refused(string url)
+    {
+        var response = Get(url);
+        return !response.IsSuccessStatusCode && response.Content.ReadAsStringAsync().Result.Contains(" is outside the document folder.");
+    }
 
     public string Post(string url, params (string Name, string Value)[] form) =>
         Client.PostAsync(url, new FormUrlEncodedContent(form.Select(f => new KeyValuePair<string, string>(f.Name, f.Value))))
@@ -198,12 +214,13 @@ public class CustomSite : Site
         ("<value>A4</value>", "<value>LETTER</value>")) { }
 }
 
-/// <summary>The DB backend, the SQL Server stand-in on a port of its own.</summary>
+/// <summary>The DB backend, the SQL Server stand-in on a port of its own; one pooled connection, so
+/// that a connection left open makes the next request fail.</summary>
 public class DbSite : Site
 {
     public DbSite() : this(FreePort()) { }
 
-    DbSite(int port) : base(("\".NET\"", "\"DB\""), (">.NET<", ">DB<"), ("Server=127.0.0.1;", $"Server=127.0.0.1,{port};")) { }
+    DbSite(int port) : base(("\".NET\"", "\"DB\""), (">.NET<", ">DB<"), ("Server=127.0.0.1;", $"Server=127.0.0.1,{port};Max Pool Size=1;Connect Timeout=5;")) { }
 
     /// <summary>Runs SQL on the stand-in's data file; a value "@file:path" is that file's bytes.</summary>
     public string Sql(string sql, params string[] values) => Run("python3", new[] {

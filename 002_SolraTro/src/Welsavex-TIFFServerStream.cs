@@ -29,7 +29,7 @@ namespace SolraTro
                 SampleCrypto sc2 = new SampleCrypto();
                 MemoryStream anms = sc2.DecryptFile(AnFilePath, "");
 
-                ASCIIEncoding enc = new ASCIIEncoding();
+                Encoding enc = Encoding.UTF8;
                 String anString = enc.GetString(anms.GetBuffer(), 0, (int)anms.Length);
                 anms.Close();
                 return anString;
@@ -78,6 +78,7 @@ namespace SolraTro
         {
             Bitmap imxb = new Bitmap(msImageSection);
             imxb.Save("c:/temp/y.tif", ImageFormat.Tiff);
+            imxb.Dispose();
             return true;
         }
 
@@ -180,7 +181,7 @@ namespace SolraTro
          public byte[] EncryptAnnot(String anString)
         {
             byte[] yourBytes = new byte[anString.Length];
-            ASCIIEncoding enc = new ASCIIEncoding();
+            Encoding enc = Encoding.UTF8;
             yourBytes = enc.GetBytes(anString);
             byte ival = (byte)53;
             for (int i = 0; i < yourBytes.Length; i++)

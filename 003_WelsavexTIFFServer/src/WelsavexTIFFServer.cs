@@ -183,6 +183,20 @@ namespace WelsavexTIFFServer
             return false;
         }
 
+        /// <summary>
+        /// A path that a request names (a document, a folder of pages, annotations, an archive
+        /// folder), when it lies in the document folder: the session's ts_doc_root, relative to the
+        /// site's folder. Any other path is refused (403).
+        /// </summary>
+        public static string docPath(string path)
+        {
+            char sep = Path.DirectorySeparatorChar;
+            string root = Path.GetFullPath(Path.Combine(HttpRuntime.AppDomainAppPath, "" + HttpContext.Current.Session["ts_doc_root"])).TrimEnd(sep) + sep;
+            if (!(Path.GetFullPath(path).TrimEnd(sep) + sep).StartsWith(root, StringComparison.Ordinal))
+                throw new HttpException(403, path + " is outside the document folder.");
+            return path;
+        }
+
         internal static string appendToTemp(string name, string line)
         {
             try

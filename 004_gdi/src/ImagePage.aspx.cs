@@ -112,8 +112,8 @@ public class ImagePage : System.Web.UI.Page
         // 
         // <ts_virtual_documents>
         //      <ts_vdoc_type>multifile</ts_vdoc_type>
-        //      <ts_vdoc_url>c:\Pathname1\Img0000001.tif</ts_vdoc_url>
-        //      <ts_vdoc_url>c:\Pathname1\Img0000002.tif</ts_vdoc_url>
+        //      <ts_vdoc_url>/Pathname1/Img0000001.tif</ts_vdoc_url>
+        //      <ts_vdoc_url>/Pathname1/Img0000002.tif</ts_vdoc_url>
         //      <ts_vdoc_path>c:\Pathname2</ts_vdoc_path>
         // </ts_virtual_documents>
         //
@@ -153,7 +153,7 @@ public class ImagePage : System.Web.UI.Page
             }
             else
             {
-                System.IO.FileStream fs = new System.IO.FileStream(FN, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+                System.IO.FileStream fs = new System.IO.FileStream(WelsavexTIFFServer.WelsavexTIFFServer.docPath(FN), System.IO.FileMode.Open, System.IO.FileAccess.Read);
                 xr = new System.Xml.XmlTextReader(fs);
             }
             xr.XmlResolver = null;
@@ -194,6 +194,7 @@ public class ImagePage : System.Web.UI.Page
                 t.writeToTSLog("renderMessage:ID=" + Request.ServerVariables["AUTH_USER"] + ":SID=" + Session.SessionID + ":ERROR=" + e.Message);
 
             t.renderMessage("1001/108:" + e.Message + " SessionXML='" + X + "'.  File number= " + fileNumber);
+            Response.End();
         }
         finally
         {
@@ -385,7 +386,7 @@ public class ImagePage : System.Web.UI.Page
     
     public void decryptDoc()
     {
-        String @file = Request["FN"].ToString();
+        String @file = WelsavexTIFFServer.WelsavexTIFFServer.docPath(Request["FN"].ToString());
         System.IO.FileInfo f = new System.IO.FileInfo(@file);
         if ((string)System.Web.HttpContext.Current.Session["ts_net_backend"] == "CUSTOM")
         {
@@ -412,11 +413,11 @@ public class ImagePage : System.Web.UI.Page
         string Extension = "png,jpg,jpeg,gif";
         string Ext = file.Substring(file.LastIndexOf(".") + 1);
 
-        if (Extension.IndexOf(Ext.ToLower()) >= 0)
+        if (Array.IndexOf(Extension.Split(','), Ext.ToLower()) >= 0)
             return true;
         Extension = "png.enc";
         Ext = file.Substring(file.IndexOf(".") + 1);
-        if (Extension.IndexOf(Ext.ToLower()) >= 0)
+        if (Extension == Ext.ToLower())
             return true;
         return false;
     }
@@ -428,7 +429,7 @@ public class ImagePage : System.Web.UI.Page
 
         // handle file from variable FN
         if (Request["FN"] != null)
-            @file = Request["FN"].ToString();
+            @file = WelsavexTIFFServer.WelsavexTIFFServer.docPath(Request["FN"].ToString());
 
         bool statelessRendering = false;
         if ((string)System.Web.HttpContext.Current.Session["ts_net_backend"] == "CUSTOM")
@@ -476,7 +477,7 @@ public class ImagePage : System.Web.UI.Page
                     {
                         Response.ContentType = "text/html";
                         System.Web.HttpContext.Current.Response.Write("afPageCount=" + (files.Length - (imagefiles.Length + txtfiles.Length)) + ";isJPEGTIFF=0;");
-                        if (isNonTIFFImage(files[0].FullName))
+                        if (files.Length > 0 && isNonTIFFImage(files[0].FullName))
                         {
                             System.Web.HttpContext.Current.Response.Write("isPNG=1;");
                         }
@@ -496,6 +497,8 @@ public class ImagePage : System.Web.UI.Page
                             fileNumbers[counter] = i;
                             counter++;
                         }
+                        // a page beyond the folder's images has no file
+                        Array.Resize(ref fileNumbers, counter);
                         @file = files[fileNumbers[fileNumberToLoad]].FullName;
                     }
                 }

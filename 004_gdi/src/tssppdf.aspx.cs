@@ -112,6 +112,8 @@ public class TiffServerPdfPage : System.Web.UI.Page
 
         if (ts_backend == ".NET")
         {
+            if (FN != "")
+                FN = WelsavexTIFFServer.WelsavexTIFFServer.docPath(FN);
             if (NTI == "Y")
             {
                 createPDFFromNTI(FN, AN, RX);
@@ -293,7 +295,7 @@ public class TiffServerPdfPage : System.Web.UI.Page
                 HttpWebRequest WebReq = (HttpWebRequest)WebRequest.Create(docFiles[cnt].ToString());
                 WebReq.Credentials = CredentialCache.DefaultCredentials;
                 HttpWebResponse WebResp = (HttpWebResponse)WebReq.GetResponse();
-                FileStream RS = new FileStream(folderPath + "/" + (1000000 + cnt) + ".tif", FileMode.Create, FileAccess.Write);
+                FileStream RS = new FileStream(folderPath + "/" + (100000 + cnt) + ".tif", FileMode.Create, FileAccess.Write);
                 ReadWriteStream(WebResp.GetResponseStream(), RS);
                 WebReq = null;
                 WebResp.Close();
@@ -492,12 +494,13 @@ public class TiffServerPdfPage : System.Web.UI.Page
         img = System.Drawing.Image.FromStream(RS_IMG);
         System.Drawing.Imaging.FrameDimension fd = new System.Drawing.Imaging.FrameDimension(img.FrameDimensionsList[0]);
 
-        int FCount = 0;
+        int FCount = 0, FFrame = 0;
         if (Request["PSX"] != null && Request["PSX"].ToString() != "")
         {
             // PARTIAL FILE
             FCount = 1;
-            img.SelectActiveFrame(fd, int.Parse(Request["PS"]));
+            FFrame = int.Parse(Request["PS"]);
+            img.SelectActiveFrame(fd, FFrame);
         }
         else
         {
@@ -521,7 +524,7 @@ public class TiffServerPdfPage : System.Web.UI.Page
         Graphics g = Graphics.FromImage(bit);
         g.DrawImage(img, rect, 0, 0, img.Width, img.Height, GraphicsUnit.Pixel);
         bit.SetResolution(img.HorizontalResolution, img.VerticalResolution);
-        renderRedact(g, img.Height, img.Width, 0, an);
+        renderRedact(g, img.Height, img.Width, FFrame, an);
 
         // Power up the encoders
         ImageCodecInfo myImageCodecInfo;
@@ -565,7 +568,7 @@ public class TiffServerPdfPage : System.Web.UI.Page
 
         // Save the other multiframes
 
-        myEncoderParameters.Param[1] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.FrameDimensionPage);
+        myEncoderParameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.FrameDimensionPage);
         Bitmap IMGX = null;
         Bitmap bit2 = null;
         if (FCount > 1)
@@ -628,7 +631,7 @@ public class TiffServerPdfPage : System.Web.UI.Page
     {
         Boolean isDir = false;
         String[] files = null;
-        FileStream RS;
+        FileStream RS, PRS = null;
         System.Drawing.Image img = null;
         System.Drawing.Image page = null;
         String imageTypes = "jpg,jpeg,gif";
@@ -659,7 +662,6 @@ public class TiffServerPdfPage : System.Web.UI.Page
                 else
                     img = System.Drawing.Image.FromStream(RS);
             }
-            RS.Close();
 
             String filePath = t.tempDir + "/temp.tif";
             if (!System.IO.Directory.Exists(t.tempDir))
@@ -687,12 +689,12 @@ public class TiffServerPdfPage : System.Web.UI.Page
                     }
                     else
                     {
-                        RS = new FileStream(files[p], FileMode.Open, FileAccess.Read);
-                        page = System.Drawing.Image.FromStream(RS);
-                        RS.Close();
+                        PRS = new FileStream(files[p], FileMode.Open, FileAccess.Read);
+                        page = System.Drawing.Image.FromStream(PRS);
                     }
                     img.SaveAdd(page, myEncoderParameters);
                     page.Dispose();
+                    if (PRS != null) PRS.Close();
                 }
             }
 
@@ -725,9 +727,9 @@ public class TiffServerPdfPage : System.Web.UI.Page
                 }
                 catch (Exception ex)
                 {
-                    Response.Write("STEP " + step + " : AnFile=" + an + "<BR>" + ex.Message);
-                    Response.Write(ex.StackTrace);
-                    WS_ANN.Close();
+                    Response.Write("STEP " + step + " : AnFile=" + HttpUtility.HtmlEncode(an) + "<BR>" + HttpUtility.HtmlEncode(ex.Message));
+                    t.writeToTSLog(ex.StackTrace);
+                    if (WS_ANN != null) WS_ANN.Close();
                     Response.End();
                 }
 
@@ -862,7 +864,7 @@ public class TiffServerPdfPage : System.Web.UI.Page
             Response.AddHeader("content-disposition", "attachment;filename=save.pdf");
             if (Request["AR"] == "1") // ARCAP FILE ADD
             {
-                Response.WriteFile(Request["FN"]);
+                Response.WriteFile(WelsavexTIFFServer.WelsavexTIFFServer.docPath(Request["FN"]));
             }
             else
             {
@@ -878,6 +880,8 @@ public class TiffServerPdfPage : System.Web.UI.Page
                 {
                     Response.Write("Error occured while downloading PDF");
                 }
+                myStream.Close();
+                req.Dispose();
             }
         }
         else
@@ -912,7 +916,7 @@ public class TiffServerPdfPage : System.Web.UI.Page
             DirectoryInfo di = Directory.CreateDirectory(t.tempDir);
         }
 
-        fs = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.Write);
+        fs = new FileStream(filePath, FileMode.Create, FileAccess.Write);
         bw = new BinaryWriter(fs);
 
 
@@ -951,6 +955,7 @@ public class TiffServerPdfPage : System.Web.UI.Page
             }
             myReader.Close();
         }
+        myConnection.Close();
 
 
 
@@ -1011,9 +1016,9 @@ public class TiffServerPdfPage : System.Web.UI.Page
         }
         catch (Exception ex)
         {
-            Response.Write("STEP " + step + " : AnFile=" + AnFile + "<BR>" + ex.Message);
-            Response.Write(ex.StackTrace);
-            WS_ANN.Close();
+            Response.Write("STEP " + step + " : AnFile=" + HttpUtility.HtmlEncode(AnFile) + "<BR>" + HttpUtility.HtmlEncode(ex.Message));
+            t.writeToTSLog(ex.StackTrace);
+            if (WS_ANN != null) WS_ANN.Close();
             Response.End();
         }
 

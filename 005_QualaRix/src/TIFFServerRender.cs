@@ -88,7 +88,7 @@ namespace QualaRix
 			HttpContext.Current.Response.Clear();
 			
 			if (path=="" || path==null)
-				strInFileName = HttpContext.Current.Request["FN"].ToString();
+				strInFileName = WelsavexTIFFServer.WelsavexTIFFServer.docPath(HttpContext.Current.Request["FN"].ToString());
 			else
 				strInFileName = path;
 
@@ -156,6 +156,7 @@ namespace QualaRix
 				}		
 				
 				iRTN = oakGetPageTotal(hHandle,ref iPageTotal);
+				oakEnd(hHandle);
 				
 				if (iRTN != RTN_OK)
 				{
@@ -180,6 +181,12 @@ namespace QualaRix
 				hHandle = oakBegin(strInFileName, "", "");
 
 				HttpContext.Current.Response.ContentType = "text/html";
+
+				if (hHandle<0)
+				{
+					HttpContext.Current.Response.Write("oakBegin Failed:"+hHandle);
+					HttpContext.Current.Response.End();
+				}
 		
 				if (Directory.Exists(ss)) 
 				{
@@ -275,6 +282,9 @@ namespace QualaRix
 					h = (int)decimal.Parse(ssHI);
 				}catch{}
 
+				if (w==0 && h==0) //neither given: the page's own size
+					w = objBitmap.Width;
+
 				if (w==0) //if width = 0 ...
 					w = (objBitmap.Width*(h*1000/objBitmap.Height))/1000;
 
@@ -289,7 +299,7 @@ namespace QualaRix
 				else
 					w = (objBitmap.Width*(h*1000/objBitmap.Height))/1000;
 
-				Image imgPhotoOrigin = Image.FromStream(s);
+				Image imgPhotoOrigin = objBitmap;
 		
 				objBitmap = new Bitmap(w, h);
 
@@ -336,6 +346,7 @@ namespace QualaRix
 				}
 
 				//fire to browser - START
+				HttpContext.Current.Response.ContentType = "image/gif";
 				objBitmap.Save(HttpContext.Current.Response.OutputStream, 
 					System.Drawing.Imaging.ImageFormat.Gif);
 				objBitmap.Dispose();

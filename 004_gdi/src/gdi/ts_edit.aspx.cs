@@ -29,15 +29,15 @@ namespace gdi
 				docCount = MDPages.Length - 1;
 				if (((string)Session["lock_editdoc"] == "true") && ((string)Session["ts_net_backend"] == "CUSTOM"))
 				{
-					SolraTro.SolraTro.Lock(Request["FN"]);
+					SolraTro.SolraTro.Lock(WelsavexTIFFServer.WelsavexTIFFServer.docPath(Request["FN"]));
 				}
-				doSave(Request["FN"], Request["PS"].Replace('|', ',').Split(','), Request["RS"].Split(','), MDPages);
+				doSave(WelsavexTIFFServer.WelsavexTIFFServer.docPath(Request["FN"]), Request["PS"].Replace('|', ',').Split(','), Request["RS"].Split(','), MDPages);
 			}
 		}
 
 		private void doZone()
 		{
-			string FileName=Request["FN"];
+			string FileName=WelsavexTIFFServer.WelsavexTIFFServer.docPath(Request["FN"]);
 			string PageSequence=Request["PS"];
 
 			string ZSX=Request["ZSX"];
@@ -237,6 +237,7 @@ namespace gdi
 					}
 					else
 					{
+						newImage.Dispose();
 						if (((string)Session["ts_net_backend"])=="CUSTOM")
 						{
 							newImage=System.Drawing.Image.FromStream (SolraTro.SolraTro.GetStream (TIFFFileName));
@@ -360,7 +361,7 @@ namespace gdi
 
 					Response.Write ("<BR>PAGE="+tag[1]);
 
-					if(Pages.IndexOf(tag[1]+",")>=0)
+					if((","+Pages).IndexOf(","+tag[1]+",")>=0)
 					{
 						pagesWithAnnotations=true;
 						for(int i = 0;i<pageSplit.Length;i++)

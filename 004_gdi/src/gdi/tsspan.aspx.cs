@@ -133,9 +133,9 @@ namespace gdi
 		{
 			try
 			{
-				HttpContext.Current.Response.Write("RED_TIFF=" + red_tiff + "<BR>");
-				HttpContext.Current.Response.Write("RED_ANN=" + red_ann + "<BR>");
-				HttpContext.Current.Response.Write("RED_ARCH=" + red_arch + "<BR>");
+				HttpContext.Current.Response.Write("RED_TIFF=" + HttpUtility.HtmlEncode(red_tiff) + "<BR>");
+				HttpContext.Current.Response.Write("RED_ANN=" + HttpUtility.HtmlEncode(red_ann) + "<BR>");
+				HttpContext.Current.Response.Write("RED_ARCH=" + HttpUtility.HtmlEncode(red_arch) + "<BR>");
 				string		path;
 
 				if (red_arch == "")
@@ -151,16 +151,16 @@ namespace gdi
 				}
 				else
 				{
-					path = red_arch + "\\" + (System.DateTime.Now.Ticks) + System.IO.Path.GetFileName(red_tiff);
+					path = WelsavexTIFFServer.WelsavexTIFFServer.docPath(red_arch) + "\\" + (System.DateTime.Now.Ticks) + System.IO.Path.GetFileName(red_tiff);
 				}
 
-				System.IO.File.Copy(red_tiff, path, true);
+				System.IO.File.Copy(WelsavexTIFFServer.WelsavexTIFFServer.docPath(red_tiff), path, true);
 				WelsavexRedact.WelsavexRedact arc = new WelsavexRedact.WelsavexRedact();
 				arc.redactTIFFFile(red_tiff, red_ann, path);
 			}
 			catch (Exception ex)
 			{
-				HttpContext.Current.Response.Write("<SCRIPT>alert(\"An error occurred during redaction.  The Error is : " + ex.Message.Replace("\"", "").Replace("\\", "/").Replace("\n", "").Replace("\r", "") + "\")</SCRIPT>");
+				HttpContext.Current.Response.Write("<SCRIPT>alert(\"An error occurred during redaction.  The Error is : " + HttpUtility.JavaScriptStringEncode(ex.Message.Replace("\"", "").Replace("\\", "/").Replace("\n", "").Replace("\r", "")) + "\")</SCRIPT>");
 				HttpContext.Current.Response.End();
 			}
 		}
@@ -203,7 +203,7 @@ namespace gdi
 					{
 						Response.Clear();
 						Response.ContentType = "text/xml";
-						Response.Write(SolraTro.SolraTro.GetAnnotations(Request["an_path"]));
+						Response.Write(SolraTro.SolraTro.GetAnnotations(WelsavexTIFFServer.WelsavexTIFFServer.docPath(Request["an_path"])));
 
 						Response.End();
 					}
@@ -211,7 +211,7 @@ namespace gdi
 					{
 						Response.Clear();
 						Response.ContentType = "text/xml";
-						Response.WriteFile(Request["an_path"]);
+						Response.WriteFile(WelsavexTIFFServer.WelsavexTIFFServer.docPath(Request["an_path"]));
 						Response.End();
 					}
 				}
@@ -254,8 +254,9 @@ namespace gdi
 				{
 					HttpContext.Current.Response.Write("<ts_annot></ts_annot>");
 				}
-				Response.End();
 				reader.Close();
+				connection.Close();
+				Response.End();
 
 			}
 		}
@@ -324,7 +325,7 @@ namespace gdi
 
 			if (Session["ts_net_backend"].ToString() == "CUSTOM")
 			{
-				bool success = SolraTro.SolraTro.SaveAnnotations(an_file, annots);
+				bool success = SolraTro.SolraTro.SaveAnnotations(WelsavexTIFFServer.WelsavexTIFFServer.docPath(an_file), annots);
 				if (success)
 				{
 					System.Web.HttpContext.Current.Response.Write("<SCRIPT>tsMessage(2001,\"\",\"\");</SCRIPT>");
@@ -340,12 +341,12 @@ namespace gdi
 			{
 				try
 				{
-					fs = new FileStream(an_file, FileMode.OpenOrCreate, FileAccess.Write);
+					fs = new FileStream(WelsavexTIFFServer.WelsavexTIFFServer.docPath(an_file), FileMode.OpenOrCreate, FileAccess.Write);
 					fs.Close();
 				}
 				catch (Exception e)
 				{
-					System.Web.HttpContext.Current.Response.Write("<SCRIPT>tsMessage(1014,\"" + an_file.Replace("\\", "/") + "\",\"\");location='tsspan.aspx';</SCRIPT>");
+					System.Web.HttpContext.Current.Response.Write("<SCRIPT>tsMessage(1014,\"" + HttpUtility.JavaScriptStringEncode(an_file.Replace("\\", "/")) + "\",\"\");location='tsspan.aspx';</SCRIPT>");
 					System.Web.HttpContext.Current.Response.End();
 				}
 				fs 		= new FileStream(an_file, FileMode.Truncate, FileAccess.Write);

@@ -22,7 +22,9 @@ namespace tiffserver
 			string NAME		= Request["name"];
 			string VALUE 		= Request["value"];
 
-			Response.Cookies[NAME].Value = VALUE;
+			// the session's own cookie is the server's to set
+			if (NAME != ((System.Web.Configuration.SessionStateSection)System.Web.Configuration.WebConfigurationManager.GetSection("system.web/sessionState")).CookieName)
+				Response.Cookies[NAME].Value = VALUE;
 		}
 	}
 }
