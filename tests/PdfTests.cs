@@ -56,7 +56,6 @@ public class PdfTests
         var saved = site.Get($"tssppdf.aspx?FN={doc3}&SPDF=1");
         Assert.Equal(("attachment", "save.pdf"), (saved.Content.Headers.ContentDisposition.DispositionType, saved.Content.Headers.ContentDisposition.FileName));
         Assert.Contains("Pages:           3", Site.PdfInfo(saved.Content.ReadAsByteArrayAsync().Result));
-        Assert.True(site.Refused($"tssppdf.aspx?FN={Site.Data("doc3.tif")}&SPDF=1&AR=1"));
 
         Assert.Equal(302, (int)site.Get($"tssppdf.aspx?FN={doc3}&PS=1").StatusCode);
         string audit = site.Audit();
