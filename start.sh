@@ -3,11 +3,11 @@
 #   nginx in front of fastcgi-mono-server4 (the pages, run from / with MONO_IOMAP=all),
 #   fcgiwrap running stubs/tiffpilot.cgi at /tiffpilot.exe, and the SQL Server stand-in
 #   stubs/tds_server.py on the port of ts_cstring in the site's web.config (1433 when it names none).
-# Usage: ./start.sh PORT [SITE]   SITE: a copy of 004_gdi/src with a web.config of its own.
+# Usage: ./start.sh PORT [SITE]   SITE: a copy of site/ with a web.config of its own.
 set -eu
 root=$(cd "$(dirname "$0")" && pwd)
 port=${1:?usage: start.sh PORT [SITE]}
-site=$(cd "${2:-$root/004_gdi/src}" && pwd)
+site=$(cd "${2:-$root/site}" && pwd)
 run=$(mktemp -d)
 free_port() { python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])'; }
 mono_port=$(free_port)

@@ -6,7 +6,7 @@ using System.Text;
 using Xunit;
 
 /// <summary>
-/// A copy of the site (004_gdi/src), its web.config changed as given, started with start.sh on a
+/// A copy of the site (site/), its web.config changed as given, started with start.sh on a
 /// free loopback port; its client keeps the session cookie as a browser does.
 /// </summary>
 public class Site : IDisposable
@@ -22,7 +22,7 @@ public class Site : IDisposable
     {
         string top = Directory.CreateTempSubdirectory("tiffserver").FullName;
         Dir = Path.Combine(top, "site");
-        Copy(Path.Combine(Root, "004_gdi", "src"), Dir);
+        Copy(Path.Combine(Root, "site"), Dir);
         Files = Directory.CreateDirectory(Path.Combine(Dir, "docs")).FullName;
         string webConfig = Path.Combine(Dir, "web.config");
         string text = File.ReadAllText(webConfig);
