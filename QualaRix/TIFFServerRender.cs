@@ -174,9 +174,9 @@ namespace QualaRix
 				String sSiteBasePath = sExePath.Substring(sExePath.IndexOf("file:///")+8);
 				sSiteBasePath = sSiteBasePath.Substring(0, sSiteBasePath.IndexOf("/bin/"));
 
-				String ss = sSiteBasePath+"/temp/"+HttpContext.Current.Session.SessionID+"\\";
-				System.Environment.SetEnvironmentVariable("TMP", ss, EnvironmentVariableTarget.Process);
-				System.Environment.SetEnvironmentVariable("TEMP", ss, EnvironmentVariableTarget.Process);
+				String sTempDir = sSiteBasePath+"/temp/"+HttpContext.Current.Session.SessionID+"\\";
+				System.Environment.SetEnvironmentVariable("TMP", sTempDir, EnvironmentVariableTarget.Process);
+				System.Environment.SetEnvironmentVariable("TEMP", sTempDir, EnvironmentVariableTarget.Process);
 								
 				hHandle = oakBegin(strInFileName, "", "");
 
@@ -188,19 +188,19 @@ namespace QualaRix
 					HttpContext.Current.Response.End();
 				}
 		
-				if (Directory.Exists(ss)) 
+				if (Directory.Exists(sTempDir)) 
 				{
 					// Directory already exists. 
-					string[] files = Directory.GetFiles(ss);
+					string[] files = Directory.GetFiles(sTempDir);
 				}
 				
-				if (!Directory.Exists(ss))
+				if (!Directory.Exists(sTempDir))
 				{
 				// Try to create the directory.
-					DirectoryInfo di = Directory.CreateDirectory(ss);
+					DirectoryInfo di = Directory.CreateDirectory(sTempDir);
 				}
 
-				iRTN = oakSetup(hHandle, oak_PROP_OUTDIR, ss, 0, 0);
+				iRTN = oakSetup(hHandle, oak_PROP_OUTDIR, sTempDir, 0, 0);
 				if (iRTN != RTN_OK)
 				{
 					HttpContext.Current.Response.Write("RTN="+ iRTN);
@@ -263,7 +263,7 @@ namespace QualaRix
 				}											
 
 				//png
-				String imagefn = ss + "\\tmp" + iPN.ToString().PadLeft(5, '0') + ".png";
+				String imagefn = sTempDir + "\\tmp" + iPN.ToString().PadLeft(5, '0') + ".png";
 												
 				FileStream s = new FileStream(imagefn, FileMode.Open, FileAccess.Read);
 

@@ -76,9 +76,9 @@ namespace SolraTro
        
         public static bool SetZonedImage(String sFilePath, MemoryStream msImageSection)
         {
-            Bitmap imxb = new Bitmap(msImageSection);
-            imxb.Save("c:/temp/y.tif", ImageFormat.Tiff);
-            imxb.Dispose();
+            Bitmap zonedImage = new Bitmap(msImageSection);
+            zonedImage.Save("c:/temp/y.tif", ImageFormat.Tiff);
+            zonedImage.Dispose();
             return true;
         }
 

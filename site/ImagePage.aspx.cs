@@ -10,8 +10,8 @@ public class ImagePage : System.Web.UI.Page
     WelsavexTIFFServer.WelsavexTIFFServer t;
     public bool isAltRenderDoc()
     {
-        string CatAlg = Request["AR"];
-        if (CatAlg != null && CatAlg == "1")
+        string AR = Request["AR"];
+        if (AR != null && AR == "1")
             return true;
         return false;
     }
@@ -136,7 +136,7 @@ public class ImagePage : System.Web.UI.Page
         //
         string FN = Request["FN"];
         string virtualDocType = "file";
-        string X = "";
+        string sessionXML = "";
         int fileNumber = 0;
         // Get virtual document from Session XML or file
         try
@@ -145,11 +145,11 @@ public class ImagePage : System.Web.UI.Page
                 t.writeToTSLog("AT_VDOC=" + Session["AT_VDOC"]);
 
             if (Session["AT_VDOC"] != null)
-                X = Session["AT_VDOC"].ToString();
+                sessionXML = Session["AT_VDOC"].ToString();
 
             if (Request["VD"] == "session")
             {
-                xr = new System.Xml.XmlTextReader(X, System.Xml.XmlNodeType.Element, null);
+                xr = new System.Xml.XmlTextReader(sessionXML, System.Xml.XmlNodeType.Element, null);
             }
             else
             {
@@ -193,7 +193,7 @@ public class ImagePage : System.Web.UI.Page
             if (debug)
                 t.writeToTSLog("renderMessage:ID=" + Request.ServerVariables["AUTH_USER"] + ":SID=" + Session.SessionID + ":ERROR=" + e.Message);
 
-            t.renderMessage("1001/108:" + e.Message + " SessionXML='" + X + "'.  File number= " + fileNumber);
+            t.renderMessage("1001/108:" + e.Message + " SessionXML='" + sessionXML + "'.  File number= " + fileNumber);
             Response.End();
         }
         finally
@@ -229,7 +229,7 @@ public class ImagePage : System.Web.UI.Page
             }
             catch (Exception e)
             {
-                t.renderMessage("1001/141:" + e.Message + " SessionXML='" + X + "'.  File number= " + fileNumber);
+                t.renderMessage("1001/141:" + e.Message + " SessionXML='" + sessionXML + "'.  File number= " + fileNumber);
             }
         }
         else if (virtualDocType == "multidoc")
@@ -249,7 +249,7 @@ public class ImagePage : System.Web.UI.Page
             }
             catch (Exception e)
             {
-                t.renderMessage("1001/165:" + e.Message + " SessionXML='" + X + "'.  File number= " + fileNumber);
+                t.renderMessage("1001/165:" + e.Message + " SessionXML='" + sessionXML + "'.  File number= " + fileNumber);
             }
 
         }
@@ -289,7 +289,7 @@ public class ImagePage : System.Web.UI.Page
             }
             catch (Exception e)
             {
-                t.renderMessage("1001/211:" + e.Message + " SessionXML='" + X + "'.  File number= " + fileNumber);
+                t.renderMessage("1001/211:" + e.Message + " SessionXML='" + sessionXML + "'.  File number= " + fileNumber);
             }
         }
 
@@ -464,7 +464,7 @@ public class ImagePage : System.Web.UI.Page
                     System.IO.DirectoryInfo dir = new System.IO.DirectoryInfo(@file);
                     System.IO.FileInfo[] files =
                         dir.GetFiles();
-                    System.IO.FileInfo[] imagefiles =
+                    System.IO.FileInfo[] xmlfiles =
                         dir.GetFiles("*.xml");
                     System.IO.FileInfo[] txtfiles =
                         dir.GetFiles("*.txt");
@@ -476,7 +476,7 @@ public class ImagePage : System.Web.UI.Page
                     if (Request["PC"] == "Y")
                     {
                         Response.ContentType = "text/html";
-                        System.Web.HttpContext.Current.Response.Write("afPageCount=" + (files.Length - (imagefiles.Length + txtfiles.Length)) + ";isJPEGTIFF=0;");
+                        System.Web.HttpContext.Current.Response.Write("afPageCount=" + (files.Length - (xmlfiles.Length + txtfiles.Length)) + ";isJPEGTIFF=0;");
                         if (files.Length > 0 && isNonTIFFImage(files[0].FullName))
                         {
                             System.Web.HttpContext.Current.Response.Write("isPNG=1;");

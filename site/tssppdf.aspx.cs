@@ -755,10 +755,10 @@ public class TiffServerPdfPage : System.Web.UI.Page
             pdfDoc = new Document(iTextSharp.text.PageSize.Letter);
         }
         PdfWriter writer = PdfWriter.GetInstance(pdfDoc, OutputStream);
-        Font tnr = new Font(iTextSharp.text.Font.COURIER, ts_gen_fontsize);
+        Font font = new Font(iTextSharp.text.Font.COURIER, ts_gen_fontsize);
         if (ts_gen_font == "TIMES_ROMAN")
         {
-            tnr = new Font(iTextSharp.text.Font.TIMES_ROMAN, ts_gen_fontsize);
+            font = new Font(iTextSharp.text.Font.TIMES_ROMAN, ts_gen_fontsize);
         }
         pdfDoc.Open();
 
@@ -771,7 +771,7 @@ public class TiffServerPdfPage : System.Web.UI.Page
             if (line == ts_gen_pagesep)
                 pdfDoc.NewPage();
             else
-                pdfDoc.Add(new iTextSharp.text.Paragraph(line, tnr));
+                pdfDoc.Add(new iTextSharp.text.Paragraph(line, font));
         }
 
         reader.Close();
@@ -788,8 +788,8 @@ public class TiffServerPdfPage : System.Web.UI.Page
 
     public void createPDFFromFile(String doc, String an, String rx)
     {
-        FileInfo command = new FileInfo(doc);
-        String ext = command.Extension.ToString().ToLower();
+        FileInfo fileInfo = new FileInfo(doc);
+        String ext = fileInfo.Extension.ToString().ToLower();
 
         if (ext == ".pdf")
         {
@@ -982,7 +982,7 @@ public class TiffServerPdfPage : System.Web.UI.Page
             DirectoryInfo di = Directory.CreateDirectory(t.tempDir);
         }
 
-        FileStream RS_IMG = new FileStream(filePath, FileMode.Create, FileAccess.Write);
+        FileStream WS_IMG = new FileStream(filePath, FileMode.Create, FileAccess.Write);
 
         System.IO.MemoryStream TIFFStream;
         TIFFStream = SolraTro.SolraTro.GetStream(TIFFFile);
@@ -992,9 +992,9 @@ public class TiffServerPdfPage : System.Web.UI.Page
         byte[] Buffer = new byte[buflength];
         Buffer = TIFFStream.GetBuffer();
 
-        RS_IMG.Write(Buffer, 0, buflength);
+        WS_IMG.Write(Buffer, 0, buflength);
         TIFFStream.Close();
-        RS_IMG.Close();
+        WS_IMG.Close();
 
         FileStream WS_ANN = null;
 
@@ -1094,12 +1094,12 @@ public class TiffServerPdfPage : System.Web.UI.Page
         Byte[] fileData = new byte[fileLength];
         fileData = stream2.ToArray();
 
-        FileStream RS_IMG = new FileStream(filePath, FileMode.Create, FileAccess.Write);
+        FileStream WS_IMG = new FileStream(filePath, FileMode.Create, FileAccess.Write);
 
 
-        RS_IMG.Write(fileData, 0, (int)fileLength);
+        WS_IMG.Write(fileData, 0, (int)fileLength);
         WebResp.Close();
-        RS_IMG.Close();
+        WS_IMG.Close();
 
         createPDFFromFile(filePath, "", "");
 

@@ -174,7 +174,7 @@ namespace gdi
 				myEncoderParameters.Param[0]= new System.Drawing.Imaging.EncoderParameter(myEncoder,(long)System.Drawing.Imaging.EncoderValue.MultiFrame);
 				
 				Response.Write ("<BR>**1");
-				int CurrentLoRPage;
+				int CurrentPage;
 				fs=new System.IO.FileStream(TIFFFileName,System.IO.FileMode.Open,System.IO.FileAccess.Read);				
 				if (((string)Session["ts_net_backend"])=="CUSTOM")
 				{
@@ -187,15 +187,15 @@ namespace gdi
 					newImage=System.Drawing.Image.FromStream(fs);
 				}				
 				
-				CurrentLoRPage=0;
+				CurrentPage=0;
 				
-				string[] splitter1=MDPages[X].Split(',');
+				string[] docPages=MDPages[X].Split(',');
 				Response.Write ("<BR>**2");
-				Response.Write ("<BR>PS#="+splitter1.Length);
-				c=splitter1.Length;				
+				Response.Write ("<BR>PS#="+docPages.Length);
+				c=docPages.Length;				
 								
-				Response.Write ("<BR>Selecting "+int.Parse(splitter1[CurrentLoRPage])+" ");
-				multiimg.SelectActiveFrame(fd,int.Parse(splitter1[CurrentLoRPage])-1);
+				Response.Write ("<BR>Selecting "+int.Parse(docPages[CurrentPage])+" ");
+				multiimg.SelectActiveFrame(fd,int.Parse(docPages[CurrentPage])-1);
 				Response.Write ("<BR>**3");
 
 				if(multiimg.PixelFormat==System.Drawing.Imaging.PixelFormat.Format1bppIndexed)
@@ -207,31 +207,31 @@ namespace gdi
 					myEncoderParameters.Param[1] = new System.Drawing.Imaging.EncoderParameter(System.Drawing.Imaging.Encoder.Compression,(long)System.Drawing.Imaging.EncoderValue.CompressionLZW);
 				}
 					
-				if(rotationsSplit[CurrentLoRPage+AnoffSet]!="0")
+				if(rotationsSplit[CurrentPage+AnoffSet]!="0")
 				{
 					//rotate this outut based on the newrotations page..
-					if(rotationsSplit[CurrentLoRPage+AnoffSet]=="1")
+					if(rotationsSplit[CurrentPage+AnoffSet]=="1")
 						multiimg.RotateFlip(System.Drawing.RotateFlipType.Rotate90FlipNone);
-					if(rotationsSplit[CurrentLoRPage+AnoffSet]=="2")
+					if(rotationsSplit[CurrentPage+AnoffSet]=="2")
 						multiimg.RotateFlip(System.Drawing.RotateFlipType.Rotate180FlipNone);
-					if(rotationsSplit[CurrentLoRPage+AnoffSet]=="3")
+					if(rotationsSplit[CurrentPage+AnoffSet]=="3")
 						multiimg.RotateFlip(System.Drawing.RotateFlipType.Rotate270FlipNone);
 
 
-					Response.Write ("<BR>P="+CurrentLoRPage+","+rotationsSplit[CurrentLoRPage]);
+					Response.Write ("<BR>P="+CurrentPage+","+rotationsSplit[CurrentPage]);
 					multiimg.Save (TIFFStreams[X],myCodecInfo,myEncoderParameters);
 				}
 				else
 				{
-					Response.Write ("<BR>Z="+CurrentLoRPage+","+rotationsSplit[CurrentLoRPage]);
+					Response.Write ("<BR>Z="+CurrentPage+","+rotationsSplit[CurrentPage]);
 					multiimg.Save (TIFFStreams[X],myCodecInfo,myEncoderParameters);
 				}
 
 				myEncoderParameters.Param[0]= new System.Drawing.Imaging.EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag,(long)System.Drawing.Imaging.EncoderValue.FrameDimensionPage);
 
-				for(CurrentLoRPage = 1 ; CurrentLoRPage < c ; CurrentLoRPage++)
+				for(CurrentPage = 1 ; CurrentPage < c ; CurrentPage++)
 				{
-					if(splitter1[CurrentLoRPage]=="X")
+					if(docPages[CurrentPage]=="X")
 					{
 						Response.Write ("<BR>");
 					}
@@ -246,16 +246,16 @@ namespace gdi
 						{
 							newImage=System.Drawing.Image.FromStream(fs);
 						}
-						Response.Write ("<BR>Selecting (IN) "+int.Parse(splitter1[CurrentLoRPage])+" ");
+						Response.Write ("<BR>Selecting (IN) "+int.Parse(docPages[CurrentPage])+" ");
 
 
-						newImage.SelectActiveFrame(fd,int.Parse(splitter1[CurrentLoRPage])-1);
+						newImage.SelectActiveFrame(fd,int.Parse(docPages[CurrentPage])-1);
 
-						if(rotationsSplit[CurrentLoRPage+AnoffSet]=="1")
+						if(rotationsSplit[CurrentPage+AnoffSet]=="1")
 							newImage.RotateFlip(System.Drawing.RotateFlipType.Rotate90FlipNone);
-						if(rotationsSplit[CurrentLoRPage+AnoffSet]=="2")
+						if(rotationsSplit[CurrentPage+AnoffSet]=="2")
 							newImage.RotateFlip(System.Drawing.RotateFlipType.Rotate180FlipNone);					
-						if(rotationsSplit[CurrentLoRPage+AnoffSet]=="3")					
+						if(rotationsSplit[CurrentPage+AnoffSet]=="3")					
 							newImage.RotateFlip(System.Drawing.RotateFlipType.Rotate270FlipNone);					
 								
 
@@ -273,7 +273,7 @@ namespace gdi
 
 
 				AnnotationStrings[X]=SplitAnnotations(AnFile,MDPages[X]);
-				AnoffSet=AnoffSet+CurrentLoRPage;
+				AnoffSet=AnoffSet+CurrentPage;
 		
 				System.GC.Collect();
 			}
@@ -410,10 +410,10 @@ namespace gdi
 					tiffs=System.IO.File.Create(TIFFFileName.Substring(0,TIFFFileName.LastIndexOf("."))+"_"+s+".tif");
 
 				System.IO.BinaryWriter dbinfile=new System.IO.BinaryWriter(tiffs);
-				int fs=(int)TIFFStreams[s].Length;
+				int length=(int)TIFFStreams[s].Length;
 				byte[] finarr=TIFFStreams[s].GetBuffer();										
 				
-				dbinfile.Write(finarr,0,fs);
+				dbinfile.Write(finarr,0,length);
 
 				dbinfile.Close();
 				tiffs.Close();

@@ -45,7 +45,7 @@ namespace gdi
 			string  backend			= "" + Session["ts_backend"];
 			string  annotation_column	= "" + Session["ts_annotation_column"];
 			string  annotation_table	= "" + Session["ts_annotation_table"];
-			string  image_table_key		= "" + Session["ts_annotation_table_key"];
+			string  annotation_table_key		= "" + Session["ts_annotation_table_key"];
 			string  CString			= "" + Session["ts_cstring"];
 			string 	query			= "";
 			string	insert			= "";
@@ -67,14 +67,14 @@ namespace gdi
 
 
 			query 	= query 	+ " SELECT " + annotation_column + " FROM " + annotation_table;
-			query 	= query 	+ " WHERE "  + image_table_key  + "=@fn";
+			query 	= query 	+ " WHERE "  + annotation_table_key  + "=@fn";
 
 			update 	= update 	+ " UPDATE " + annotation_table + " SET " + annotation_column;
 
-			insert 	= insert 	+ " INSERT INTO  " + annotation_table + "(" + image_table_key + ",";
+			insert 	= insert 	+ " INSERT INTO  " + annotation_table + "(" + annotation_table_key + ",";
 			insert 	= insert 	+ annotation_column + ") VALUES (@fn,'')";
 
-			where 	= where 	+ " WHERE " + image_table_key + "=@fn";
+			where 	= where 	+ " WHERE " + annotation_table_key + "=@fn";
 
 			Response.Write("<script src=messages.js?" + packet + "></script>");
 
@@ -155,8 +155,8 @@ namespace gdi
 				}
 
 				System.IO.File.Copy(WelsavexTIFFServer.WelsavexTIFFServer.docPath(red_tiff), path, true);
-				WelsavexRedact.WelsavexRedact arc = new WelsavexRedact.WelsavexRedact();
-				arc.redactTIFFFile(red_tiff, red_ann, path);
+				WelsavexRedact.WelsavexRedact redactor = new WelsavexRedact.WelsavexRedact();
+				redactor.redactTIFFFile(red_tiff, red_ann, path);
 			}
 			catch (Exception ex)
 			{
