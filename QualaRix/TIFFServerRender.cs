@@ -188,16 +188,10 @@ namespace QualaRix
 					HttpContext.Current.Response.End();
 				}
 		
-				if (Directory.Exists(sTempDir)) 
-				{
-					// Directory already exists. 
-					string[] files = Directory.GetFiles(sTempDir);
-				}
-				
 				if (!Directory.Exists(sTempDir))
 				{
 				// Try to create the directory.
-					DirectoryInfo di = Directory.CreateDirectory(sTempDir);
+					Directory.CreateDirectory(sTempDir);
 				}
 
 				iRTN = oakSetup(hHandle, oak_PROP_OUTDIR, sTempDir, 0, 0);

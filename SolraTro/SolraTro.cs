@@ -155,7 +155,7 @@ namespace SolraTro
                     int iLen = (int)TIFFStreams[i].Length;
                     byte[] yourBytes = TIFFStreams[i].GetBuffer ();
 
-                    byte ival = (byte)53;
+                    byte ival = 53;
                     for (int j = 0; j < yourBytes.Length; j++)
                     {
                         yourBytes[j] = (byte)(yourBytes[j] - ival);
@@ -180,10 +180,9 @@ namespace SolraTro
     {
          public byte[] EncryptAnnot(String anString)
         {
-            byte[] yourBytes = new byte[anString.Length];
             Encoding enc = Encoding.UTF8;
-            yourBytes = enc.GetBytes(anString);
-            byte ival = (byte)53;
+            byte[] yourBytes = enc.GetBytes(anString);
+            byte ival = 53;
             for (int i = 0; i < yourBytes.Length; i++)
             {
                 yourBytes[i] = (byte)(yourBytes[i] - ival);
@@ -205,7 +204,7 @@ namespace SolraTro
                 const int ciBufferSize = 4096;
                 Byte[] bData = new Byte[ciBufferSize];
                 int iBytesRead;
-               byte ival = (byte)53;
+               byte ival = 53;
 
                 do {
                     iBytesRead = fsIn.Read(bData, 0, ciBufferSize);

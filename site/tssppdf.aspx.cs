@@ -219,15 +219,15 @@ public class TiffServerPdfPage : System.Web.UI.Page
                     {
                         String str = r.ReadString();
                         if (str.Substring(0, 4) == "http")
-                            vdocList.Insert(vdocMax, (Object)str);
+                            vdocList.Insert(vdocMax, str);
                         else
-                            vdocList.Insert(vdocMax, (Object)Server.MapPath(str));
+                            vdocList.Insert(vdocMax, Server.MapPath(str));
                         vdocMax++;
                     }
 
                     if (r.Name.Equals("ts_vdoc_path"))
                     {
-                        vdocList.Insert(vdocMax, (Object)r.ReadString());
+                        vdocList.Insert(vdocMax, r.ReadString());
                         vdocMax++;
                     }
                 }
@@ -284,7 +284,7 @@ public class TiffServerPdfPage : System.Web.UI.Page
 
         if (!Directory.Exists(folderPath))
         {
-            DirectoryInfo di = Directory.CreateDirectory(folderPath);
+            Directory.CreateDirectory(folderPath);
         }
 
         for (cnt = 0; cnt < docCount; cnt++)
@@ -330,19 +330,11 @@ public class TiffServerPdfPage : System.Web.UI.Page
         System.Drawing.SolidBrush sbrush = new System.Drawing.SolidBrush(Color.Black);
         float xx1 = 0, yy1 = 0, xx2 = 0, yy2 = 0;
 
-        System.Drawing.Drawing2D.Matrix myMatrix = new System.Drawing.Drawing2D.Matrix();
-        Point imgCenter;
-
-        imgCenter = new Point();
-
         // This works fully off Image Width
         xx1 = x1 * Width;
         yy1 = (1 - y1) * Height;
         xx2 = x2 * Width - x1 * Width;
         yy2 = ((1 - y2) * Height) - ((1 - y1) * Height);
-
-        imgCenter.X = (int)(Width / 2);
-        imgCenter.Y = (int)(Height / 2);
 
         g.FillRectangle(sbrush, xx1, yy1, xx2, yy2);
 
@@ -481,7 +473,7 @@ public class TiffServerPdfPage : System.Web.UI.Page
     {
         if (!System.IO.Directory.Exists(t.tempDir))
         {
-            DirectoryInfo di = Directory.CreateDirectory(t.tempDir);
+            Directory.CreateDirectory(t.tempDir);
         }
 
         String fileN = t.tempDir + "/redacttemp.tif";
@@ -508,16 +500,6 @@ public class TiffServerPdfPage : System.Web.UI.Page
             FCount = img.GetFrameCount(fd);
             img.SelectActiveFrame(fd, 0);
         }
-        EncoderParameters savel = new EncoderParameters(1);
-        savel.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.MultiFrame);
-        // SET COMPRESSION=4 OR 2
-        ImageCodecInfo[] encoders = ImageCodecInfo.GetImageEncoders();
-        int j = 0;
-        while (encoders[j].MimeType != "image/tiff")
-        {
-            j++;
-        }
-
         // create new Rectangle same size as Image
         Rectangle rect = new Rectangle(0, 0, img.Width, img.Height);
         Bitmap bit = new Bitmap(img.Width, img.Height);
@@ -666,7 +648,7 @@ public class TiffServerPdfPage : System.Web.UI.Page
             String filePath = t.tempDir + "/temp.tif";
             if (!System.IO.Directory.Exists(t.tempDir))
             {
-                DirectoryInfo di = Directory.CreateDirectory(t.tempDir);
+                Directory.CreateDirectory(t.tempDir);
             }
 
             System.Drawing.Imaging.Encoder myEncoder = System.Drawing.Imaging.Encoder.SaveFlag;
@@ -913,7 +895,7 @@ public class TiffServerPdfPage : System.Web.UI.Page
 
         if (!System.IO.Directory.Exists(t.tempDir))
         {
-            DirectoryInfo di = Directory.CreateDirectory(t.tempDir);
+            Directory.CreateDirectory(t.tempDir);
         }
 
         fs = new FileStream(filePath, FileMode.Create, FileAccess.Write);
@@ -967,19 +949,15 @@ public class TiffServerPdfPage : System.Web.UI.Page
     {
         if (!System.IO.Directory.Exists(t.tempDir))
         {
-            DirectoryInfo di = Directory.CreateDirectory(t.tempDir);
+            Directory.CreateDirectory(t.tempDir);
         }
 
         String filePath = t.tempDir + "/temp.tif";
         String filePath2 = t.tempDir + "/temp.xml";
 
-        int bufferSize = 100000;
-        byte[] outbyte = new byte[bufferSize];
-
-
         if (!System.IO.Directory.Exists(t.tempDir))
         {
-            DirectoryInfo di = Directory.CreateDirectory(t.tempDir);
+            Directory.CreateDirectory(t.tempDir);
         }
 
         FileStream WS_IMG = new FileStream(filePath, FileMode.Create, FileAccess.Write);
@@ -987,10 +965,8 @@ public class TiffServerPdfPage : System.Web.UI.Page
         System.IO.MemoryStream TIFFStream;
         TIFFStream = SolraTro.SolraTro.GetStream(TIFFFile);
 
-        int buflength;
-        buflength = (int)TIFFStream.Length;
-        byte[] Buffer = new byte[buflength];
-        Buffer = TIFFStream.GetBuffer();
+        int buflength = (int)TIFFStream.Length;
+        byte[] Buffer = TIFFStream.GetBuffer();
 
         WS_IMG.Write(Buffer, 0, buflength);
         TIFFStream.Close();
@@ -1049,18 +1025,14 @@ public class TiffServerPdfPage : System.Web.UI.Page
     {
         if (!System.IO.Directory.Exists(t.tempDir))
         {
-            DirectoryInfo di = Directory.CreateDirectory(t.tempDir);
+            Directory.CreateDirectory(t.tempDir);
         }
 
         String filePath = t.tempDir + "/temp.tif";
 
-        int bufferSize = 100000;
-        byte[] outbyte = new byte[bufferSize];
-
-
         if (!System.IO.Directory.Exists(t.tempDir))
         {
-            DirectoryInfo di = Directory.CreateDirectory(t.tempDir);
+            Directory.CreateDirectory(t.tempDir);
         }
 
         HttpWebRequest WebReq = (HttpWebRequest)WebRequest.Create(URL);
@@ -1070,7 +1042,6 @@ public class TiffServerPdfPage : System.Web.UI.Page
         Stream sout = WebResp.GetResponseStream();
         MemoryStream stream2 = new MemoryStream();
         byte[] Buffer = new byte[1024];
-        int tl = 0;
 
 
         try
@@ -1079,7 +1050,6 @@ public class TiffServerPdfPage : System.Web.UI.Page
             while (ctr > 0)
             {
                 stream2.Write(Buffer, 0, ctr);
-                tl++;
                 ctr = sout.Read(Buffer, 0, Buffer.Length);
             }
         }
@@ -1091,8 +1061,7 @@ public class TiffServerPdfPage : System.Web.UI.Page
 
         long fileLength = stream2.Length;
 
-        Byte[] fileData = new byte[fileLength];
-        fileData = stream2.ToArray();
+        Byte[] fileData = stream2.ToArray();
 
         FileStream WS_IMG = new FileStream(filePath, FileMode.Create, FileAccess.Write);
 

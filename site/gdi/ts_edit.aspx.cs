@@ -143,11 +143,6 @@ namespace gdi
 			Response.Write ("<BR>Pages="+c);
 
 			// Get an ImageCodecInfo object that represents the TIFF codec.					
-			int t=0;
-			System.Drawing.Imaging.ImageCodecInfo[] codecs;				
-			codecs =System.Drawing.Imaging.ImageCodecInfo.GetImageEncoders();
-										
-			while (codecs[t].MimeType != "image/tiff") t++;
 			System.Drawing.Imaging.ImageCodecInfo myCodecInfo=GetEncoderInfo("image/tiff");
 
 

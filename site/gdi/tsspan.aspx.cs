@@ -145,7 +145,7 @@ namespace gdi
 					path = realpath + "/temp/" + HttpContext.Current.Session.SessionID.ToString();
 					if (!System.IO.Directory.Exists(path))
 					{
-						System.IO.DirectoryInfo di = System.IO.Directory.CreateDirectory(path);
+						System.IO.Directory.CreateDirectory(path);
 					}
 					path = path + "/" + (System.DateTime.Now.Ticks) + System.IO.Path.GetFileName(red_tiff);
 				}
@@ -232,8 +232,6 @@ namespace gdi
 				return;
 			if (Request["an_url"] != null)
 			{
-				int				annotFileSize	= 100000;
-				byte[]				annot		= new byte[annotFileSize];
 				System.Data.SqlClient.SqlConnection connection		= new SqlConnection(CString);
 				System.Data.SqlClient.SqlCommand cmd			= new System.Data.SqlClient.SqlCommand(Query, connection);
 				cmd.Parameters.AddWithValue("@fn", "" + Request["FN"]);
@@ -320,7 +318,6 @@ namespace gdi
 
 
 			string 		an_file	= Request["anfile"].ToString();
-			string		path	= "";
 			FileStream	fs	= null;
 
 			if (Session["ts_net_backend"].ToString() == "CUSTOM")
