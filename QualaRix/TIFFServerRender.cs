@@ -208,7 +208,7 @@ namespace QualaRix
 					HttpContext.Current.Response.End();
 				}					
 
-				iRTN = oakSetup(hHandle, oak_PROP_IMAGETYPE,  "", 5, 0);
+				iRTN = oakSetup(hHandle, oak_PROP_IMAGETYPE,  "", oak_IMAGE_PNG, 0);
 				if (iRTN != RTN_OK)
 				{
 					HttpContext.Current.Response.Write("RTN="+ iRTN);
