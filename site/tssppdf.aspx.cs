@@ -955,11 +955,6 @@ public class TiffServerPdfPage : System.Web.UI.Page
         String filePath = t.tempDir + "/temp.tif";
         String filePath2 = t.tempDir + "/temp.xml";
 
-        if (!System.IO.Directory.Exists(t.tempDir))
-        {
-            Directory.CreateDirectory(t.tempDir);
-        }
-
         FileStream WS_IMG = new FileStream(filePath, FileMode.Create, FileAccess.Write);
 
         System.IO.MemoryStream TIFFStream;
@@ -1029,11 +1024,6 @@ public class TiffServerPdfPage : System.Web.UI.Page
         }
 
         String filePath = t.tempDir + "/temp.tif";
-
-        if (!System.IO.Directory.Exists(t.tempDir))
-        {
-            Directory.CreateDirectory(t.tempDir);
-        }
 
         HttpWebRequest WebReq = (HttpWebRequest)WebRequest.Create(URL);
         WebReq.Credentials = CredentialCache.DefaultCredentials;
